@@ -1,0 +1,1 @@
+Placeholder for Setup-Host.ps1, not in this repository.

@@ -1,0 +1,1 @@
+Placeholder for Run-Host.ps1, not in this repository.

@@ -1,0 +1,1 @@
+Placeholder for worker.mjs, not in this repository.
