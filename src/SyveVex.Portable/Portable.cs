@@ -15,13 +15,13 @@ internal static class Portable
         try
         {
             Assembly assembly = Assembly.GetExecutingAssembly();
-            string version;
+            string hash;
             using (Stream stream = assembly.GetManifestResourceStream("SyveVex.Payload.zip"))
             {
                 if (stream == null) throw new IOException();
                 using (SHA256 sha = SHA256.Create())
                 {
-                    version = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
+                    hash = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
                 }
             }
 
@@ -29,11 +29,11 @@ internal static class Portable
             Directory.CreateDirectory(root);
             // Only the first 16 hex characters of the 64-character hash go into the folder name;
             // the marker holds the full hash.
-            string app = Path.Combine(root, "0.1.0-" + version.Substring(0, 16));
+            string app = Path.Combine(root, "0.1.0-" + hash.Substring(0, 16));
             string marker = Path.Combine(app, ".ready");
             // Re-extracts when the marker is absent, its hash differs, or any required file is
             // gone.
-            if (!File.Exists(marker) || File.ReadAllText(marker) != version || !HasRuntime(app))
+            if (!File.Exists(marker) || File.ReadAllText(marker) != hash || !HasRuntime(app))
             {
                 // Extracts into a fresh, uniquely named folder and moves it into place only when
                 // complete, so a crash never leaves a half-filled app folder carrying a marker.
@@ -64,10 +64,10 @@ internal static class Portable
                     }
                 }
                 // The marker is written last, after every entry is copied.
-                File.WriteAllText(Path.Combine(deployment, ".ready"), version);
+                File.WriteAllText(Path.Combine(deployment, ".ready"), hash);
                 // An existing app folder that failed the checks cannot be overwritten by
                 // Directory.Move, so a GUID-suffixed name is used instead.
-                if (Directory.Exists(app)) app = Path.Combine(root, "0.1.0-" + version.Substring(0, 16) + "-" + Guid.NewGuid().ToString("N"));
+                if (Directory.Exists(app)) app = Path.Combine(root, "0.1.0-" + hash.Substring(0, 16) + "-" + Guid.NewGuid().ToString("N"));
                 Directory.Move(deployment, app);
                 // Clearing this keeps the finally block from deleting the folder that was just
                 // moved into place.
